@@ -24,7 +24,7 @@ namespace MergeFile
             // When the settings file is missing from the working directory, it is looked for two
             // levels up with ".vshost" removed from the name.
             if (!File.Exists(configFile))
-                configFile = @"..\..\" + configFile.Replace(".vshost", "");
+                configFile = ".." + Path.DirectorySeparatorChar + ".." + Path.DirectorySeparatorChar + configFile.Replace(".vshost", "");
 
             if (!File.Exists(configFile))
             {
@@ -151,8 +151,8 @@ namespace MergeFile
             for (int i = 0; i < filePath.Length; i++)
             {
 
-                // Paths from the settings file are joined to basePath with a backslash.
-                filePath[i] = basePath + "\\" + xmlFileNodes[i].Attributes["path"].Value;
+                // Paths from the settings file are joined to basePath with the platform's separator.
+                filePath[i] = basePath + Path.DirectorySeparatorChar + xmlFileNodes[i].Attributes["path"].Value;
                 // A single missing file stops the whole run before anything is merged.
                 if (!File.Exists(filePath[i]))
                 {
@@ -187,8 +187,8 @@ namespace MergeFile
                     e = Encoding.ASCII;
                 }
 
-                // The stream is already four bytes past the start here, so the UTF-8 scan begins
-                // at the fifth byte and never sees the first four.
+                // The stream is rewound before the UTF-8 scan reads, so the scan sees the first
+                // four bytes too.
                 if (e.Equals(Encoding.ASCII))
                 {
                     bool bisutf8 = true;
@@ -198,6 +198,7 @@ namespace MergeFile
                     int readcontent = fs.Length > 40960 ? 40960 : (int)fs.Length;
                     int byteNum = 1;
                     filedata = new byte[readcontent];
+                    fs.Seek(0, SeekOrigin.Begin);
                     fs.Read(filedata, 0, readcontent);
 
                     //最多读取文件开始40960byte中的内容，如文件进40KB，全部读完，确保判断的准确度，也减少文件读取时间
@@ -242,7 +243,6 @@ namespace MergeFile
                         e = Encoding.UTF8;
                     else
                         e = Encoding.GetEncoding(936);
-                    fs.Seek(0, SeekOrigin.Begin);
                 }
                 // Rewinding is needed in every branch so the reader decodes from the first byte;
                 // the StreamReader still detects and skips a byte-order mark itself.

@@ -1,0 +1,4 @@
+function hello(name) {
+  var message = "hi " + name;
+  return message;
+}
