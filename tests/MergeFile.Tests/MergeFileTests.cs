@@ -137,15 +137,16 @@ public class MergeFileTests : IDisposable
     [Fact]
     public void CompressionMinifiesAndKeepsTheSource()
     {
-        Write("js/a.js", "function hello(name) {\r\n  var message = 'hi ' + name;\r\n  return message;\r\n}\r\n", Encoding.UTF8);
-        Write("js/b.js", "(function () {\r\n  var counter = hello('x').length;\r\n  window.total = counter;\r\n})();\r\n", Encoding.UTF8);
+        var a = "function hello(name) {\r\n  var message = 'hi ' + name;\r\n  return message;\r\n}\r\n";
+        var b = "(function () {\r\n  var counter = hello('x').length;\r\n  window.total = counter;\r\n})();\r\n";
+        Write("js/a.js", a, Encoding.UTF8);
+        Write("js/b.js", b, Encoding.UTF8);
         Settings(["a.js", "b.js"], compression: true);
 
         Run("", "ignoreWatch");
 
         var source = Output("all.source.js");
-        Assert.Equal("/*a.js*/function hello(name) {\r\n  var message = 'hi ' + name;\r\n  return message;\r\n}\r\n\n"
-            + "/*b.js*/(function () {\r\n  var counter = hello('x').length;\r\n  window.total = counter;\r\n})();\r\n\n", source);
+        Assert.Equal($"/*a.js*/{a}\n/*b.js*/{b}\n", source);
         var minified = Output();
         Assert.True(minified.Length < source.Length, minified);
         Assert.Contains("function hello(", minified);
