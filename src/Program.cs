@@ -62,9 +62,24 @@ namespace MergeFile
             }
         }
 
+        static readonly object mergeLock = new object();
+
+        // One save can raise several Changed events at once on pool threads; merges run one at a
+        // time, and one that meets an I/O error (a file still being written) is skipped, as the
+        // next event merges again.
         static void watch_Changed(object sender, FileSystemEventArgs e)
         {
-            mergeFile();
+            lock (mergeLock)
+            {
+                try
+                {
+                    mergeFile();
+                }
+                catch (IOException ex)
+                {
+                    Console.WriteLine("合并失败：" + ex.Message);
+                }
+            }
         }
 
         private static void mergeFile()
@@ -258,6 +273,8 @@ namespace MergeFile
                 }
             }
         }
+        static System.Reflection.Assembly ass;
+
         /// <summary>
         /// The minifier assembly is loaded from an embedded resource and driven by reflection, so
         /// the type, property and method names below must match it exactly.
@@ -268,11 +285,15 @@ namespace MergeFile
             Console.WriteLine("原文本长度：{0}k", Math.Round(srcLen / 1024, 2));
 
             // 获得压缩函数所在的程序集
-            System.IO.Stream fileStream = System.Reflection.Assembly
-            .GetExecutingAssembly().GetManifestResourceStream("MergeFile.AjaxMin.dll");
-            Byte[] bytes = new Byte[fileStream.Length];
-            fileStream.Read(bytes, 0, (int)fileStream.Length);
-            System.Reflection.Assembly ass = System.Reflection.Assembly.Load(bytes);
+            // It is loaded on the first merge only and kept for every later one.
+            if (ass == null)
+            {
+                System.IO.Stream fileStream = System.Reflection.Assembly
+                .GetExecutingAssembly().GetManifestResourceStream("MergeFile.AjaxMin.dll");
+                Byte[] bytes = new Byte[fileStream.Length];
+                fileStream.Read(bytes, 0, (int)fileStream.Length);
+                ass = System.Reflection.Assembly.Load(bytes);
+            }
 
             // 实例化压缩参数对象
             Type CSType = ass.GetType("Microsoft.Ajax.Utilities.CodeSettings");

@@ -107,12 +107,17 @@ public class MergeFileTests : IDisposable
     [Fact]
     public void WatchMergesAgainOnChangeUnlessIgnored()
     {
+        var names = Enumerable.Range(0, 8).Select(i => $"f{i}.js").ToArray();
+        void SaveAll(string value) { foreach (var name in names) Write("js/" + name, string.Concat(Enumerable.Repeat($"var v = {value};\n", 20000)), Encoding.UTF8); }
         Write("js/a.js", "var a = 1;\n", Encoding.UTF8);
-        Settings(["a.js"], watch: true);
+        SaveAll("0");
+        Settings(["a.js", .. names], watch: true);
 
         using (var watching = Start(""))
         {
-            _ = watching.StandardOutput.ReadToEndAsync();
+            var log = new StringBuilder();
+            _ = Task.Run(() => { int c; while ((c = watching.StandardOutput.Read()) >= 0) lock (log) log.Append((char)c); });
+            int Count(string text) { lock (log) return log.ToString().Split(text).Length - 1; }
             try
             {
                 Assert.True(WaitFor(() => File.Exists(Path.Combine(dir, "all.js")) && Output().Contains("a = 1")));
@@ -121,6 +126,9 @@ public class MergeFileTests : IDisposable
                     Write("js/a.js", "var a = 2;\n", Encoding.UTF8);
                     return Output().Contains("a = 2");
                 }));
+                // Saving several scripts at once starts several merges together; each one completes.
+                SaveAll("1");
+                Assert.True(WaitFor(() => !Output().Contains("v = 0") && Count("正在处理……a.js") == Count("合并成功")), log.ToString());
                 Assert.False(watching.HasExited);
             }
             finally
